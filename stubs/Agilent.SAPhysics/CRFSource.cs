@@ -20,14 +20,13 @@ namespace Agilent.SAPhysics.CRFSource
 
     public class ServiceCommandType
     {
-        private double[] m_Parameters;
         public ServiceCommandType(CRFSourceServiceCommand command, double[] parameters)
         {
             ServiceCommand = command;
-            m_Parameters = parameters;
+            Parameters = parameters;
         }
         public CRFSourceServiceCommand ServiceCommand { get; private set; }
-        internal double[] Parameters { get { return m_Parameters; } }
+        internal double[] Parameters { get; private set; }
     }
 
     public class TimeStepData
