@@ -86,7 +86,7 @@ namespace Agilent.Physics
             Hashtable map = new Hashtable();
             foreach (KeyValuePair<int, CalArray> entry in CalArrays)
             {
-                map.Add(entry.Key, entry.Value.Name);
+                map.Add(entry.Value.Name, entry.Key);
             }
             return map;
         }

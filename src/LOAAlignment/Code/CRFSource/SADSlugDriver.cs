@@ -408,7 +408,7 @@ namespace SADCalServiceContainer
                             MapCalFileToEeprom = etypedSource.CalFileMap;
                             foreach (System.Collections.DictionaryEntry de in MapCalFileToEeprom)
                             {
-                                CalFileMap.Add(de.Value, de.Key);//value(Eeprom, int) is key, key(CalFile, string) is value
+                                CalFileMap.Add(de.Key, de.Value);//key(CalFile, string) is key, value(Eeprom, int) is value
                             }
                         }
                     }
