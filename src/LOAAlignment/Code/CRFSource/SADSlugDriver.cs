@@ -230,7 +230,7 @@ namespace SADCalServiceContainer
         public double ReadCal(string calArrayName, int index)
         {
             m_AlignmentDataRequest.Command = Agilent.SAPhysics.AlignmentData.CommandType.Read;
-            m_AlignmentDataRequest.FileNumber = (int)CalFileMap[calArrayName];;
+            m_AlignmentDataRequest.FileNumber = (int)CalFileMap[calArrayName];
 
             m_AlignmentDataRequest.Index = index;
             m_AlignmentDataRequest.Process();
